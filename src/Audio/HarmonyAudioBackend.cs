@@ -19,7 +19,7 @@ namespace SoundReplacer.Audio
     public sealed class HarmonyAudioBackend : ISoundBackend
     {
         /// <summary>
-        /// UnpatchSelf in Uninstall removes the patches registered under this id.
+        /// UnpatchAll in Uninstall removes the patches registered under this id.
         /// </summary>
         private const string HarmonyId = "com.soundreplacer.repo.audio";
 
@@ -65,9 +65,9 @@ namespace SoundReplacer.Audio
                 ++installed;
             if (Patch(AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new[] { typeof(AudioClip), typeof(float) }), argPrefix, null, ref missing))
                 ++installed;
-            if (Patch(AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayClipAtPoint), new[] { typeof(Vector3), typeof(AudioClip) }), argPrefix, null, ref missing))
+            if (Patch(AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayClipAtPoint), new[] { typeof(AudioClip), typeof(Vector3) }), argPrefix, null, ref missing))
                 ++installed;
-            if (Patch(AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayClipAtPoint), new[] { typeof(Vector3), typeof(AudioClip), typeof(float) }), argPrefix, null, ref missing))
+            if (Patch(AccessTools.Method(typeof(AudioSource), nameof(AudioSource.PlayClipAtPoint), new[] { typeof(AudioClip), typeof(Vector3), typeof(float) }), argPrefix, null, ref missing))
                 ++installed;
 
             // Some callers set clip and play separately. The postfix only acts when the manager
@@ -91,7 +91,7 @@ namespace SoundReplacer.Audio
                 return;
             try
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(HarmonyId);
             }
             catch (Exception ex)
             {
