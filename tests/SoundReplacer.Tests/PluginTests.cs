@@ -49,7 +49,7 @@ namespace SoundReplacer.Tests
             // The game's sources hold their clips before the plugin loads.
             AudioSource[] sources = Enumerable.Range(0, 4).Select(i => Host.Source(Host.Clip("shot", peak: 0.5f))).ToArray();
             AudioSource untrimmed = Host.Source(Host.Clip("long"));
-            using (var host = new Host(ShotConfig + ", \"sounds\": { \"shot\": \"shot.wav\", \"long\": \"shot.wav\" }, \"noTrim\": [\"long\"] }"))
+            using (var host = new Host("{ \"sounds\": { \"shot\": \"shot.wav\", \"long\": \"shot.wav\" }, \"noTrim\": [\"long\"], \"fadeOutSeconds\": 0.1 }"))
             {
                 sources[0].Play();
                 AudioClip fitted = sources[0].clip;
@@ -220,7 +220,7 @@ namespace SoundReplacer.Tests
         }
 
         [Fact]
-        public void Catalog_ListsPlayedAndLoadedClipsAtShutdown()
+        public void Catalog_ListsPlayedAndLoadedClips()
         {
             using (var host = new Host("{}"))
             {
@@ -228,8 +228,9 @@ namespace SoundReplacer.Tests
                 Host.Clip("cat-idle", 2f);
                 Host.Source(shot).Play();
                 Host.Source(shot).Play();
+                // The first write waits 5 seconds after the start, then frames write it.
+                Thread.Sleep(5100);
                 UnityEngine.Object.RunFrame(0.1f);
-                host.Stop();
                 SoundCatalog catalog;
                 string error;
                 Assert.True(SoundCatalog.TryLoad(Host.InFolder("catalog.json"), out catalog, out error), error);
