@@ -204,7 +204,8 @@ namespace SoundReplacer.Audio
         {
             // Prefix: rewrite the `clip` argument by reference before the original body reads it,
             // so PlayOneShot/PlayClipAtPoint play the replacement instead of the default.
-            public static bool Prefix(AudioSource __instance, ref AudioClip clip)
+            // __args holds the call's arguments: the static PlayClipAtPoint has its point second.
+            public static bool Prefix(AudioSource __instance, ref AudioClip clip, object[] __args)
             {
                 // A null clip passes straight through to the original method.
                 if (clip == null)
@@ -232,9 +233,10 @@ namespace SoundReplacer.Audio
                 if (manager.ShouldSpatialize(clip.name))
                 {
                     // Spatial mode: the clip argument is not rewritten; the replacement is started
-                    // at the source's position and the original call is skipped.
+                    // at the source's position, or at PlayClipAtPoint's point, and the original
+                    // call is skipped.
                     TrackHost.Play(
-                        __instance != null ? __instance.transform.position : Vector3.zero,
+                        __instance != null ? __instance.transform.position : (Vector3)__args[1],
                         replacement,
                         manager.Config,
                         clip.name);
@@ -242,8 +244,10 @@ namespace SoundReplacer.Audio
                 }
 
                 // Because the argument is passed by reference, the original body sees the
-                // replacement.
+                // replacement. Harmony writes __args back over the arguments after the prefix, so
+                // the array carries it too.
                 clip = replacement;
+                __args[0] = replacement;
                 return true;
             }
         }

@@ -136,6 +136,8 @@ namespace SoundReplacer.Tests
                 Host.Source(Host.Clip("shot")).Play();
                 Assert.Contains("неизвестный пресет реверберации 'church'", host.Log);
                 Assert.Contains("distance=3.0..40.0\n", host.Output.Replace("\r", string.Empty));
+                AudioSource.PlayClipAtPoint(Host.Clip("shot"), new Vector3(4f, 5f, 6f));
+                Assert.Contains("on 'SoundReplacer: shot' at (4.0, 5.0, 6.0)", host.Output);
             }
         }
 
