@@ -6,7 +6,7 @@ using SoundReplacer.Logging;
 namespace SoundReplacer.Audio
 {
     /// <summary>
-    /// Layer 1 of the replacement pipeline: take a file chosen by the user and turn it into something
+    /// Takes a file chosen by the user and turns it into something
     /// the game will accept as an AudioClip.
     /// </summary>
     public static class AudioFileLoader

@@ -8,7 +8,7 @@ using SoundReplacer.Logging;
 namespace SoundReplacer.Audio
 {
     /// <summary>
-    /// Layer 2: backend that hooks UnityEngine.AudioSource playback entry points with Harmony.
+    /// Backend that hooks UnityEngine.AudioSource playback entry points with Harmony.
     ///
     /// Harmony patches managed code inside this plugin's own process, so it sees the playback calls
     /// the game makes through AudioSource and can observe and change them directly.
