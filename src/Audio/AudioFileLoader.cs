@@ -129,8 +129,8 @@ namespace SoundReplacer.Audio
             if (dataOffset < 0 || dataLength <= 0)
                 throw new InvalidDataException("в файле нет data-чанка со звуком");
 
-            int bytesPerSampleFrame = bitsPerSample / 8;
-            int frameSize = bytesPerSampleFrame * channels;
+            int bytesPerSample = bitsPerSample / 8;
+            int frameSize = bytesPerSample * channels;
             // Any partial trailing frame is dropped. For example, 16-bit stereo has a 4-byte
             // frame, so a 10-byte data chunk gives 2 frames.
             int frameCount = dataLength / frameSize;
@@ -143,7 +143,7 @@ namespace SoundReplacer.Audio
             float[] samples = new float[frameCount * channels];
             int src = dataOffset;
             // Samples stay interleaved (L, R, L, R), which is the layout SetData expects.
-            for (int i = 0; i < samples.Length; i++, src += bytesPerSampleFrame)
+            for (int i = 0; i < samples.Length; i++, src += bytesPerSample)
             {
                 if (floatPcm)
                 {

@@ -147,9 +147,9 @@ namespace SoundReplacer.Shared
             root["oncePerFile"] = OncePerFile;
             root["onceWindowSeconds"] = OnceWindowSeconds;
             root["fadeOutSeconds"] = FadeOutSeconds;
-            var sp = new List<object>(Spatial.Count);
-            foreach (var s in Spatial) sp.Add(s);
-            root["spatial"] = sp;
+            var spatial = new List<object>(Spatial.Count);
+            foreach (var s in Spatial) spatial.Add(s);
+            root["spatial"] = spatial;
             root["minDistance"] = MinDistance;
             root["maxDistance"] = MaxDistance;
             root["trackVolume"] = TrackVolume;
@@ -160,9 +160,9 @@ namespace SoundReplacer.Shared
             root["echoDryMix"] = EchoDryMix;
             root["lowPassHz"] = LowPassHz;
             root["reverbPreset"] = ReverbPreset;
-            var mu = new List<object>(Mute.Count);
-            foreach (var m in Mute) mu.Add(m);
-            root["mute"] = mu;
+            var mute = new List<object>(Mute.Count);
+            foreach (var m in Mute) mute.Add(m);
+            root["mute"] = mute;
             var noTrim = new List<object>(NoTrim.Count);
             foreach (var n in NoTrim) noTrim.Add(n);
             root["noTrim"] = noTrim;

@@ -75,9 +75,9 @@ namespace SoundReplacer.Shared
 
             var items = Json.AsArray(Json.Get(obj, "sounds"));
             if (items != null)
-                foreach (var raw2 in items)
+                foreach (var rawItem in items)
                 {
-                    var item = Json.AsObject(raw2);
+                    var item = Json.AsObject(rawItem);
                     if (item == null) continue;
                     var name = Json.GetString(item, "name", null);
                     if (string.IsNullOrEmpty(name)) continue;
