@@ -110,7 +110,7 @@ namespace SoundReplacer.Audio
                 if (next <= pos)
                     break; // the walk must always move forward
                 // Clamping to bytes.Length ends the loop, because pos + 8 then exceeds the length.
-                pos = (int)Math.Min(next, (long)bytes.Length);
+                pos = (int)Math.Min(next, bytes.Length);
             }
 
             bool pcm = audioFormat == 1;   // PCM

@@ -56,7 +56,7 @@ namespace SoundReplacer.Audio
                 {
                     // Floor, not round: a clip that is 20 ms too long is still clearly "too long",
                     // and rounding up could leave us trimming too little.
-                    int wanted = (int)Math.Floor((double)(original.length * custom.frequency));
+                    int wanted = (int)Math.Floor(original.length * custom.frequency);
                     // Frames are counted at the custom clip's rate. For example, a 1.5 s original
                     // with a 44100 Hz custom clip gives 66150 frames.
                     if (wanted > 0 && wanted < totalSamples)

@@ -307,7 +307,7 @@ namespace SoundReplacer.Shared
             error = null;
             try
             {
-                var dir = System.IO.Path.GetDirectoryName(path);
+                var dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 var tmp = path + ".tmp";
                 // UTF-8 without a BOM.
@@ -340,11 +340,11 @@ namespace SoundReplacer.Shared
             {
                 // Both slash kinds become the platform separator, so "sfx/a.wav" and "sfx\a.wav"
                 // resolve the same way.
-                string p = configValue.Trim().Replace('/', System.IO.Path.DirectorySeparatorChar)
-                                             .Replace('\\', System.IO.Path.DirectorySeparatorChar);
-                absolutePath = System.IO.Path.IsPathRooted(p)
-                    ? System.IO.Path.GetFullPath(p)
-                    : System.IO.Path.GetFullPath(System.IO.Path.Combine(pluginDirectory, p));
+                string p = configValue.Trim().Replace('/', Path.DirectorySeparatorChar)
+                                             .Replace('\\', Path.DirectorySeparatorChar);
+                absolutePath = Path.IsPathRooted(p)
+                    ? Path.GetFullPath(p)
+                    : Path.GetFullPath(Path.Combine(pluginDirectory, p));
                 // Existence is checked here so a bad entry fails with a message before any loading
                 // is attempted.
                 if (!File.Exists(absolutePath)) { error = "файл не найден: " + absolutePath; return false; }
