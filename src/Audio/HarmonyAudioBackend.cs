@@ -202,10 +202,10 @@ namespace SoundReplacer.Audio
 
         internal static class ClipArgumentPatch
         {
-            // Prefix: rewrite the `clip` argument by reference before the original body reads it,
+            // Prefix: rewrite the `clip` argument through __args before the original body reads it,
             // so PlayOneShot/PlayClipAtPoint play the replacement instead of the default.
             // __args holds the call's arguments: the static PlayClipAtPoint has its point second.
-            public static bool Prefix(AudioSource __instance, ref AudioClip clip, object[] __args)
+            public static bool Prefix(AudioSource __instance, AudioClip clip, object[] __args)
             {
                 // A null clip passes straight through to the original method.
                 if (clip == null)
@@ -243,10 +243,8 @@ namespace SoundReplacer.Audio
                     return false;
                 }
 
-                // Because the argument is passed by reference, the original body sees the
-                // replacement. Harmony writes __args back over the arguments after the prefix, so
-                // the array carries it too.
-                clip = replacement;
+                // Harmony writes __args back over the arguments after the prefix, so the original
+                // body sees the replacement put there.
                 __args[0] = replacement;
                 return true;
             }
